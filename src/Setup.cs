@@ -464,7 +464,11 @@ namespace Jellyfish_Connect
 
         private static void onServerNotFound(string setupType)
         {
-
+            if (isDebug)
+            {
+                LogWriter.Instance.LogWrite("Running Function: onServerNotFound()\nFrom file: Setup.cs");
+            }
+            AppData.Instance.webView.ExecuteScriptAsync("window.onServerNotFound(" + JsonConvert.SerializeObject(setupType) + ")");
         }
     }
 }

@@ -267,7 +267,7 @@ namespace Jellyfish_Connect
             if(share != null)
             {
                 RegistryKey rk = Registry.CurrentUser;
-                rk = rk.OpenSubKey("Network");
+                rk = rk.CreateSubKey("Network");
 
                 String[] keyNames = rk.GetSubKeyNames();
 

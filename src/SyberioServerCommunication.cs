@@ -6,6 +6,7 @@ using System.Text;
 using System.Net;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
+using Newtonsoft.Json;
 
 namespace Jellyfish_Connect
 {
@@ -88,6 +89,8 @@ namespace Jellyfish_Connect
             }
 
             LogWriter.Instance.LogWrite("Configure client for:" + selectedNetworkService.Description);
+            // Cleared first, so a server that no longer answers is not reported as found.
+            serverFound = false;
 
             // Continues when the adapter has a description, or when userNumber still holds 9999,
             // the unset value.
@@ -109,8 +112,7 @@ namespace Jellyfish_Connect
                     removeTempFiles();
 
                     postConfigurationProgressNotification("Finding your Jellyfish");
-                    // Up to four pings, stopping at the first success. serverFound is only ever
-                    // set to true here and is never cleared.
+                    // Up to four pings, stopping at the first success.
                     for (int numTries = 0, maxTries = 4; numTries < maxTries; numTries++)
                     {
                         if (pingServer("jellyfish"))
@@ -302,6 +304,7 @@ namespace Jellyfish_Connect
             // Empty or whitespace text is ignored.
             if (!String.IsNullOrWhiteSpace(progressText))
             {
+                AppData.Instance.webView.ExecuteScriptAsync("window.setProgress(" + JsonConvert.SerializeObject(progressText) + ")");
             }
         }
 

@@ -1,0 +1,83 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Jellyfish_Connect;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace JellyfishConnect.Tests
+{
+    /// <summary>In the fixture's working directory, whose drivers/etc/hosts is the tests' own.</summary>
+    [Collection("app")]
+    public class ConnectionTests
+    {
+        private const string nasALine = "127.0.0.2\tjellyfish\tsharestation\tsmbshare";
+        private static readonly string[] keptLines = { "127.0.0.1\tlocalhost", "192.0.2.7\tprinter" };
+        private readonly AppFixture app;
+
+        public ConnectionTests(AppFixture app)
+        {
+            this.app = app;
+        }
+
+        private static string service(string serverIp)
+        {
+            return "{\"serverIpAddress\":\"" + serverIp + "\",\"clientIpAddress\":\"127.0.0.1\",\"netmaskOverride\":\"255.0.0.0\",\"useDhcp\":false,\"interfaces\":[{\"interfaceDescription\":\"lo\"}]}";
+        }
+
+        [Fact]
+        public void ConnectWritesTheServerLineKeepsTheOthersAndFailsWhereNoServerAnswers()
+        {
+            app.resetHosts("127.0.0.4\tjellyfish\n");
+            int from = app.mark();
+            string log = app.postMessage("connectService " + service("127.0.0.2"), "script: window.onConnectService");
+            Assert.Contains("script: window.onConnectServiceComplete()", log);
+            Assert.Equal(keptLines.Concat(new[] { nasALine }), File.ReadAllLines(app.hostsPath));
+
+            log = app.waitFor(from, "script: window.setServices(");
+            JArray services = JArray.Parse(AppFixture.lastArgument(log, "setServices"));
+            Assert.True((bool)services.Single(s => (string)s["serial"] == "JFA-0001")["isConnected"]);
+
+            // No route reaches 172.27.9.250 in the lab. nss_wrapper reads the hosts file again only
+            // once its modification second has changed.
+            Thread.Sleep(1100);
+            log = app.postMessage("connectRemoteService " + service("172.27.9.250"), "script: window.onConnectService");
+            Assert.Contains("script: window.onConnectServiceFailed()", log);
+        }
+
+        [Fact]
+        public void DisconnectRemovesTheServiceLinesAndFailsWhenNoneIsThere()
+        {
+            app.resetHosts(nasALine + "\n127.0.0.3\tjellyfish\n");
+            int from = app.mark();
+            string log = app.postMessage("disconnectService {\"ipv4\":[\"127.0.0.2\",\"127.0.0.3\"]}", "script: window.onDisconnectService");
+            Assert.Contains("script: window.onDisconnectServiceComplete()", log);
+            Assert.Equal(AppFixture.keptHosts.TrimEnd('\n').Split('\n'), File.ReadAllLines(app.hostsPath));
+            app.waitFor(from, "script: window.setServices(");
+
+            log = app.postMessage("disconnectService {\"ipv4\":[\"127.0.0.2\"]}", "script: window.onDisconnectService");
+            Assert.Contains("script: window.onDisconnectServiceFailed()", log);
+        }
+
+        [Fact]
+        public void ManualDirectSetupUsesThePortNumberAndReportsAServerNotFound()
+        {
+            app.resetHosts("");
+            // As right after a start: no server address is known.
+            SyberioServerCommunication.Instance.serverIpAddress = "0.0.0.0";
+            const string settings = "{\"networkInterfaceType\":\"direct\",\"directPortNumber\":PORT,\"selectedInterface\":{\"serviceName\":\"lo\"}}";
+
+            string log = app.postMessage("runManualSetup " + settings.Replace("PORT", "5"), "script: window.setServices(");
+            Assert.Equal("172.27.5.25", SyberioServerCommunication.Instance.clientIpAddress);
+            Assert.Equal("172.27.5.250\tjellyfish\tsharestation\tsmbshare", File.ReadAllLines(app.hostsPath).Last());
+            Assert.Contains("script: window.showAlertCode(\"NOTE_MANUAL_SETUP_COMPLETE\")", log);
+            Assert.Contains("script: window.onManualSetupComplete('True')", log);
+            Assert.Contains("script: window.setShares(", log);
+
+            Thread.Sleep(1100);
+            log = app.postMessage("runManualSetup " + settings.Replace("PORT", "9"), "script: window.onServerNotFound(");
+            Assert.Contains("script: window.onServerNotFound(\"manual\")", log);
+            Assert.DoesNotContain("onManualSetupComplete", log);
+        }
+    }
+}
