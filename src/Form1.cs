@@ -206,9 +206,11 @@ namespace Jellyfish_Connect
 
         void restartApp() 
         { 
-            // The new instance starts before this one exits.
+            // The new instance starts before this one exits. Application.Exit would not end this
+            // one: before Application.Run no message loop runs, and afterwards Form_Close cancels.
             Process.Start(System.Windows.Forms.Application.ExecutablePath);
-            System.Windows.Forms.Application.Exit();
+            this.notifyIcon.Visible = false;
+            Environment.Exit(0);
         }
 
         private async void WebView2Control_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)

@@ -55,6 +55,8 @@ namespace JellyfishConnect.Tests
         [Fact]
         public void MountingAnExistingAndAMissingShareAndUnmounting()
         {
+            // A profile that has no remembered connections yet.
+            Registry.CurrentUser.DeleteSubKeyTree("Network", false);
             string log = app.postMessage("setShareMountStatus {\"name\":\"media\",\"isMounted\":true,\"isAutoMountEnabled\":false}", "script: window.setShares(");
             Assert.Contains("script: window.showMessage(\"media was mounted successfully\")", log);
             Assert.Contains("script: window.hideLoader()", log);
