@@ -34,6 +34,48 @@ namespace JellyfishConnect.Tests
         private readonly TextBox logBox;
         private readonly TextBox input;
         private readonly Button post;
+        private RecordingContext recording;
+
+        /// <summary>
+        /// The UI thread's context, keeping what the app's async void handlers throw, which Mono's
+        /// WinForms context drops.
+        /// </summary>
+        private sealed class RecordingContext : SynchronizationContext
+        {
+            private readonly SynchronizationContext inner;
+            private readonly List<Exception> thrown;
+
+            public RecordingContext(SynchronizationContext inner, List<Exception> thrown)
+            {
+                this.inner = inner;
+                this.thrown = thrown;
+            }
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                inner.Post(s =>
+                {
+                    try
+                    {
+                        callback(s);
+                    }
+                    catch (Exception e)
+                    {
+                        lock (thrown) thrown.Add(e);
+                    }
+                }, state);
+            }
+
+            public override void Send(SendOrPostCallback callback, object state)
+            {
+                inner.Send(callback, state);
+            }
+
+            public override SynchronizationContext CreateCopy()
+            {
+                return this;
+            }
+        }
 
         public AppFixture()
         {
@@ -47,7 +89,6 @@ namespace JellyfishConnect.Tests
             ManualResetEventSlim shown = new ManualResetEventSlim();
             Thread ui = new Thread(() =>
             {
-                Application.ThreadException += (sender, e) => { lock (uiExceptions) uiExceptions.Add(e.Exception); };
                 form = new Form1();
                 form.Shown += (sender, e) => shown.Set();
                 Application.Run(form);
@@ -57,6 +98,7 @@ namespace JellyfishConnect.Tests
             ui.Start();
             shown.Wait();
 
+            form.Invoke(new Action(() => recording = new RecordingContext(SynchronizationContext.Current, uiExceptions)));
             WebView2 webView = form.webview;
             logBox = webView.Controls.OfType<TextBox>().Single();
             Panel inputRow = webView.Controls.OfType<Panel>().Single();
@@ -98,6 +140,7 @@ namespace JellyfishConnect.Tests
             int from = mark();
             form.Invoke(new Action(() =>
             {
+                SynchronizationContext.SetSynchronizationContext(recording);
                 input.Text = message;
                 // Raises the button's Click as a user's click does, also while the window is hidden.
                 typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(post, new object[] { EventArgs.Empty });

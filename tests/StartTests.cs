@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -103,6 +104,11 @@ namespace JellyfishConnect.Tests
             app.postMessage("openAppUrl \"relative/path\"");
             Thread.Sleep(500);
             lock (app.uiExceptions) Assert.Empty(app.uiExceptions);
+
+            // An https URL reaches Process.Start, which Mono cannot hand to a browser here.
+            app.postMessage("openAppUrl \"https://support.example/\"");
+            Thread.Sleep(500);
+            lock (app.uiExceptions) Assert.IsType<Win32Exception>(Assert.Single(app.uiExceptions));
         }
 
         [Fact]
