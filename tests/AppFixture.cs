@@ -170,8 +170,13 @@ namespace JellyfishConnect.Tests
             }
         }
 
+        /// <summary>
+        /// nss_wrapper reads the hosts file again only when its modification second has changed,
+        /// so a second passes first since the app's last lookup.
+        /// </summary>
         public void resetHosts(string extraLines)
         {
+            Thread.Sleep(1100);
             File.WriteAllText(hostsPath, keptHosts + extraLines);
         }
 

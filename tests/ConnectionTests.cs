@@ -38,8 +38,7 @@ namespace JellyfishConnect.Tests
             JArray services = JArray.Parse(AppFixture.lastArgument(log, "setServices"));
             Assert.True((bool)services.Single(s => (string)s["serial"] == "JFA-0001")["isConnected"]);
 
-            // No route reaches 172.27.9.250 in the lab. nss_wrapper reads the hosts file again only
-            // once its modification second has changed.
+            // No route reaches 172.27.9.250 in the lab. A second passes for nss_wrapper (resetHosts).
             Thread.Sleep(1100);
             log = app.postMessage("connectRemoteService " + service("172.27.9.250"), "script: window.onConnectService");
             Assert.Contains("script: window.onConnectServiceFailed()", log);
