@@ -96,8 +96,12 @@ namespace Jellyfish_Connect
 
         private void Form_Close(System.Object sender, FormClosingEventArgs e)
         {
-            // Closing is turned into minimize-to-tray, and the cancel keeps the form alive. Only
-            // ExitApp ends the app.
+            // A user's close is turned into minimize-to-tray, and the cancel keeps the form alive.
+            // Any other close, such as sign-out, shutdown or Application.Exit, goes ahead.
+            if (e.CloseReason != CloseReason.UserClosing)
+            {
+                return;
+            }
             this.WindowState = FormWindowState.Minimized;
 
             Form_Resize(sender, e);
@@ -207,7 +211,7 @@ namespace Jellyfish_Connect
         void restartApp() 
         { 
             // The new instance starts before this one exits. Application.Exit would not end this
-            // one: before Application.Run no message loop runs, and afterwards Form_Close cancels.
+            // one from the constructor, where no message loop runs yet.
             Process.Start(System.Windows.Forms.Application.ExecutablePath);
             this.notifyIcon.Visible = false;
             Environment.Exit(0);

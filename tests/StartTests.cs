@@ -145,6 +145,11 @@ namespace JellyfishConnect.Tests
             NotifyIcon tray = (NotifyIcon)typeof(Form1).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.form);
             app.form.Invoke(new Action(() => tray.ContextMenu.MenuItems[0].PerformClick()));
             Assert.True(becomes(true));
+
+            // Windows closes the form at sign-out and shutdown, which the app must not hold up.
+            FormClosingEventArgs shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            app.form.Invoke(new Action(() => typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.form, new object[] { shutdown })));
+            Assert.False(shutdown.Cancel);
         }
     }
 }
