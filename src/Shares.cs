@@ -186,6 +186,8 @@ namespace Jellyfish_Connect
 
             string output = p.StandardOutput.ReadToEnd();
             string errors = p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            p.Dispose();
 
             // The result is inverted on purpose: a stored "jellyfish" credential returns false, so
             // it feeds PromptForCredentials and the prompt shows only when none is saved or cmdkey
@@ -236,6 +238,8 @@ namespace Jellyfish_Connect
             catch (Exception e)
             {
                 LogWriter.Instance.LogWrite("Failed to unmount share " + share["name"] + " with error:" + e.Message);
+                await Alert.showErrorAsync("Could not unmount " + share["name"]);
+                await AppLoader.hide();
             }
         }
 
@@ -249,7 +253,7 @@ namespace Jellyfish_Connect
                 
                 // A mapped share is found by a volume label equal to its share name. d.Name has
                 // the form "Z:\".
-                if (d.DriveType.Equals(DriveType.Network) && d.VolumeLabel.Equals(name))
+                if (d.DriveType.Equals(DriveType.Network) && d.IsReady && d.VolumeLabel.Equals(name))
                 {
                     return d.Name;
                 }
@@ -437,7 +441,8 @@ namespace Jellyfish_Connect
                     var names = new List<string>();
                     foreach (DriveInfo d in allDrives)
                     {
-                        if (d.DriveType.Equals(DriveType.Network))
+                        // A disconnected network drive is not ready and has no label to read.
+                        if (d.DriveType.Equals(DriveType.Network) && d.IsReady)
                         {
                             // Mounted state depends on volume labels, so a network drive whose
                             // label differs from its share name counts as unmounted.
@@ -494,11 +499,11 @@ namespace Jellyfish_Connect
             var storedShares = storedAutoMounts();
 
             // Skips shares that already have a remembered connection, so no second entry is
-            // written.
-            if (!storedShares.Contains(share["name"].ToString()))
+            // written. With none to read (null), the entry is written.
+            if (storedShares == null || !storedShares.Contains(share["name"].ToString()))
             {
                 RegistryKey rk = Registry.CurrentUser;
-                rk = rk.OpenSubKey(@"Network", true);
+                rk = rk.CreateSubKey(@"Network");
 
                 // "Z:\" becomes "Z", which is the subkey name under HKCU\Network.
                 string subDriveLetter = getDriveLetter(share["name"].ToString()).Substring(0, 1);
@@ -525,10 +530,11 @@ namespace Jellyfish_Connect
             if (isDebug) LogWriter.Instance.LogWrite("Running Function: removeAutomount()\nFrom file: Shares.cs");
 
             RegistryKey rk = Registry.CurrentUser;
-            rk = rk.OpenSubKey(@"Network", true);
-            // Removes the entry for the share's current letter. The drive itself stays mapped.
-            String subDriveLetter = getDriveLetter(share["name"].ToString()).Substring(0, 1);
-            rk.DeleteSubKey(subDriveLetter);
+            rk = rk.CreateSubKey(@"Network");
+            // Removes the entry for the share's current letter, or, when the share is not mounted,
+            // for the letter of its remembered connection. The drive itself stays mapped.
+            String subDriveLetter = (getDriveLetter(share["name"].ToString()) ?? getNextAvailableDriveLetter(share["name"].ToString()).ToString()).Substring(0, 1);
+            rk.DeleteSubKey(subDriveLetter, false);
         }
 
         #endregion

@@ -53,6 +53,19 @@ namespace JellyfishConnect.Tests
         }
 
         [Fact]
+        public void TurningAutoMountOffForAShareThatIsNotMountedForgetsItsRememberedConnection()
+        {
+            using (RegistryKey remembered = Registry.CurrentUser.CreateSubKey(@"Network\Y"))
+            {
+                remembered.SetValue("RemotePath", @"\\jellyfish\media");
+            }
+            string log = app.postMessage("setShareIsAutoMountEnabled {\"name\":\"media\",\"isAutoMountEnabled\":false,\"isMounted\":false}", "script: window.setShares(");
+            Assert.Contains("script: window.hideLoader()", log);
+            Assert.False((bool)JArray.Parse(AppFixture.lastArgument(log, "setShares")).Single(s => (string)s["name"] == "media")["isAutoMountEnabled"]);
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Network\Y"));
+        }
+
+        [Fact]
         public void MountingAnExistingAndAMissingShareAndUnmounting()
         {
             // A profile that has no remembered connections yet.
