@@ -232,7 +232,9 @@ namespace Jellyfish_Connect
             // afterwards.
             AppData.connectedServerIp = "";
 
-            var shares = Shares.getAllShares();
+            // getAllShares gives null when the server's share list can't be had, e.g. when it is
+            // out of reach; there is then nothing to unmount.
+            var shares = Shares.getAllShares() ?? new object[0];
             foreach(var share in shares)
             {
                 JObject tShare = JObject.FromObject(share);
@@ -301,7 +303,7 @@ namespace Jellyfish_Connect
                         var ipv4 = new List<string>();
                         // Only the first collected interface is reported, along with its address
                         // as the selected IP.
-                        ipv4.Add(service["interfaces"][0]["ipv4"].ToString());
+                        ipv4.Add(service["interfaces"][0]["ipv4"][0].ToString());
                         var serviceJson =
                         new
                         {

@@ -70,9 +70,11 @@ namespace Jellyfish_Connect
                 }
 
                 bool retVal = false;
-                Ping pingSender = new Ping();
-                PingReply pingReply = pingSender.Send(ip);
-                retVal = (pingReply.Status == IPStatus.Success);
+                using (Ping pingSender = new Ping())
+                {
+                    PingReply pingReply = pingSender.Send(ip);
+                    retVal = (pingReply.Status == IPStatus.Success);
+                }
                 return retVal;
             } catch (Exception e)
             {
@@ -251,7 +253,9 @@ namespace Jellyfish_Connect
                         LogWriter.Instance.LogWrite("DHCP successfully set");
 
                         bool setFromAdvancedPage = false;
-                        if (!String.IsNullOrEmpty(serverIpAddress))
+                        // An empty or default server address falls back to the adapter's network
+                        // part below.
+                        if (!String.IsNullOrEmpty(serverIpAddress) && !serverIpAddress.Equals(serverIpAddressDefault))
                         {
                             string tmpSA = serverIpAddress;
                             if (!tmpSA.Equals(serverIpAddressDefault) && IPAddress.TryParse(tmpSA, out tIP))
@@ -328,7 +332,9 @@ namespace Jellyfish_Connect
                     bool skipLine = false;
                     foreach (var ip in ips)
                     {
-                        if (line.Contains(ip))
+                        // The line's address field must be the address itself, so 127.0.0.2 does
+                        // not take the line of 127.0.0.20.
+                        if (line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() == ip)
                         {
                             skipLine = true;
                             foundService = true;

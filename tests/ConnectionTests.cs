@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -47,15 +48,35 @@ namespace JellyfishConnect.Tests
         [Fact]
         public void DisconnectRemovesTheServiceLinesAndFailsWhenNoneIsThere()
         {
-            app.resetHosts(nasALine + "\n127.0.0.3\tjellyfish\n");
+            app.resetHosts(nasALine + "\n127.0.0.3\tjellyfish\n127.0.0.20\ttwenty\n");
             int from = app.mark();
             string log = app.postMessage("disconnectService {\"ipv4\":[\"127.0.0.2\",\"127.0.0.3\"]}", "script: window.onDisconnectService");
             Assert.Contains("script: window.onDisconnectServiceComplete()", log);
-            Assert.Equal(AppFixture.keptHosts.TrimEnd('\n').Split('\n'), File.ReadAllLines(app.hostsPath));
+            Assert.Equal(AppFixture.keptHosts.TrimEnd('\n').Split('\n').Concat(new[] { "127.0.0.20\ttwenty" }), File.ReadAllLines(app.hostsPath));
             app.waitFor(from, "script: window.setServices(");
 
             log = app.postMessage("disconnectService {\"ipv4\":[\"127.0.0.2\"]}", "script: window.onDisconnectService");
             Assert.Contains("script: window.onDisconnectServiceFailed()", log);
+
+            // A connected NAS whose Samba is down has no share list to read.
+            app.resetHosts(nasALine + "\n");
+            SyberioServerCommunication.Instance.serverFound = true;
+            AppData.serverIpAddressOverride = "127.0.0.2";
+            sh("for f in smbd samba-dcerpcd; do p=$(cat /tmp/jellyfish-nas/run/$f.pid); kill $p; while kill -0 $p 2>/dev/null; do sleep 0.1; done; done");
+            try
+            {
+                log = app.postMessage("disconnectService {\"ipv4\":[\"127.0.0.2\"]}", "script: window.onDisconnectService");
+                Assert.Contains("script: window.onDisconnectServiceComplete()", log);
+            }
+            finally
+            {
+                sh(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ConnectionTests).Assembly.Location), "../../../../stubs/nas/start")));
+            }
+        }
+
+        private static void sh(string command)
+        {
+            Process.Start(new ProcessStartInfo("sh", "-c \"" + command + "\"") { UseShellExecute = false }).WaitForExit();
         }
 
         [Fact]

@@ -54,6 +54,7 @@ namespace JellyfishConnect.Tests
             string log = app.postMessage("getServiceWithSerial \"JFA-0001\"", "script: window.onGetServiceWithSerial(");
             JObject service = JObject.Parse(AppFixture.lastArgument(log, "onGetServiceWithSerial"));
             Assert.Equal("127.0.0.2", (string)service["selectedIp"][0]);
+            Assert.Equal(new[] { "127.0.0.2" }, service["serviceJson"]["ipv4"].Values<string>());
 
             int from = app.mark();
             await Setup.getServiceWithSerial("NO-SUCH-SERIAL");
