@@ -127,9 +127,8 @@ namespace Jellyfish_Connect
             // Get the NetworkInterface for this index.
             foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
             {
-                // GetIPv4Properties can be null for an adapter without IPv4, so this comparison
-                // assumes every listed adapter carries IPv4.
-                if (networkInterface.GetIPProperties().GetIPv4Properties().Index == ipInterfaceIndex)
+                // GetIPv4Properties is null for an adapter without IPv4, which is passed over.
+                if (networkInterface.GetIPProperties().GetIPv4Properties()?.Index == ipInterfaceIndex)
                     return networkInterface;
             }
 
@@ -244,7 +243,9 @@ namespace Jellyfish_Connect
                             tNicDesc = tNicDesc.Replace("ZeroTier", "Jellyfish");
                             y.SetValue("FriendlyName", tNicDesc);
                         }
+                        y.Close();
                     }
+                    rk.Close();
 
                     rk = Registry.LocalMachine;
                     rk = rk.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\");
@@ -263,8 +264,10 @@ namespace Jellyfish_Connect
                                 tNicName = tNicName.Replace("ZeroTier One", "Jellyfish");
                                 y.SetValue("Name", tNicName);
                             }
+                            y.Close();
                         }
                     }
+                    rk.Close();
 
                     return true;
                 }
@@ -318,6 +321,7 @@ namespace Jellyfish_Connect
             // child from blocking on a full pipe.
             string output = p.StandardOutput.ReadToEnd();
             string error = p.StandardError.ReadToEnd();
+            p.Dispose();
 
             if (output.Contains("MTU") && String.IsNullOrWhiteSpace(error))
             {
@@ -355,6 +359,7 @@ namespace Jellyfish_Connect
                 output = p.StandardOutput.ReadToEnd();
                 error = p.StandardError.ReadToEnd();
                 p.WaitForExit();
+                p.Dispose();
 
                 // Success is judged only by netsh printing "Ok"; any other output is logged with
                 // stderr and reported as failure.

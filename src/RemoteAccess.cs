@@ -152,19 +152,21 @@ namespace Jellyfish_Connect
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            Process p = new Process { StartInfo = info };
-            p.Start();
-
-            output = p.StandardOutput.ReadToEnd();
-            string error = p.StandardError.ReadToEnd();
-            p.WaitForExit();
-
-            if (p.ExitCode != 0 || !String.IsNullOrWhiteSpace(error))
+            using (Process p = new Process { StartInfo = info })
             {
-                LogWriter.Instance.LogWrite("Command " + command + " failed with output: " + output + "\nAnd error output: " + error);
-                return false;
+                p.Start();
+
+                output = p.StandardOutput.ReadToEnd();
+                string error = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+
+                if (p.ExitCode != 0 || !String.IsNullOrWhiteSpace(error))
+                {
+                    LogWriter.Instance.LogWrite("Command " + command + " failed with output: " + output + "\nAnd error output: " + error);
+                    return false;
+                }
+                return true;
             }
-            return true;
         }
     }
 }
