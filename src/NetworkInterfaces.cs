@@ -144,9 +144,9 @@ namespace Jellyfish_Connect
             }
 
             ManagementClass networkConfig = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            var me = networkConfig.GetInstances().Cast<ManagementObject>()
+            var ipEnabledAdapters = networkConfig.GetInstances().Cast<ManagementObject>()
                 .Where(managementObject => (bool)managementObject["IPEnabled"]);
-            foreach (ManagementObject o in me)
+            foreach (ManagementObject o in ipEnabledAdapters)
             {
                 using (ManagementBaseObject setIP = o.GetMethodParameters("EnableStatic"))
                 {
@@ -161,10 +161,9 @@ namespace Jellyfish_Connect
                             setIP["SubnetMask"] = new[] { subnet };
 
                             ManagementBaseObject newIP = o.InvokeMethod("EnableStatic", setIP, null);
-                                // WMI returns returnValue as uint32 and it must be unboxed as uint
-                                // before converting to int.
-                                int test = (int)(uint)newIP["returnValue"];
-                            return test; 
+                            // WMI returns returnValue as uint32 and it must be unboxed as uint
+                            // before converting to int.
+                            return (int)(uint)newIP["returnValue"];
                         }
                         catch (Exception ex)
                         {
@@ -185,9 +184,9 @@ namespace Jellyfish_Connect
             }
 
             ManagementClass networkConfig = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            var me = networkConfig.GetInstances().Cast<ManagementObject>()
+            var ipEnabledAdapters = networkConfig.GetInstances().Cast<ManagementObject>()
                 .Where(managementObject => (bool)managementObject["IPEnabled"]);
-            foreach (ManagementObject o in me)
+            foreach (ManagementObject o in ipEnabledAdapters)
             {
                 if (o["Description"].Equals(interfaceDesc))
                 {
@@ -203,8 +202,7 @@ namespace Jellyfish_Connect
 
                         // Only the EnableDHCP result is returned; the DNS reset result is not
                         // checked.
-                        int test = (int)(uint)dhcpIP["returnValue"];
-                        return test;
+                        return (int)(uint)dhcpIP["returnValue"];
                     }
                     catch (Exception ex)
                     {
@@ -234,16 +232,16 @@ namespace Jellyfish_Connect
                     rk = rk.OpenSubKey(@"SYSTEM\ControlSet001\Enum\ROOT\NET\");
                     foreach (string regKey in rk.GetSubKeyNames())
                     {
-                        var y = rk.OpenSubKey(regKey, true);
+                        var adapterKey = rk.OpenSubKey(regKey, true);
                         // Throws if a subkey has no FriendlyName or Name value; the catch then
                         // returns false and leaves the remaining keys unchanged.
-                        string tNicDesc = y.GetValue("FriendlyName").ToString();
+                        string tNicDesc = adapterKey.GetValue("FriendlyName").ToString();
                         if (tNicDesc.Contains("ZeroTier"))
                         {
                             tNicDesc = tNicDesc.Replace("ZeroTier", "Jellyfish");
-                            y.SetValue("FriendlyName", tNicDesc);
+                            adapterKey.SetValue("FriendlyName", tNicDesc);
                         }
-                        y.Close();
+                        adapterKey.Close();
                     }
                     rk.Close();
 
@@ -255,16 +253,16 @@ namespace Jellyfish_Connect
                         // so it is skipped.
                         if (!regKey.Equals("Descriptions"))
                         {
-                            var y = rk.OpenSubKey(regKey + @"\Connection", true);
-                            string tNicName = y.GetValue("Name").ToString();
+                            var connectionKey = rk.OpenSubKey(regKey + @"\Connection", true);
+                            string tNicName = connectionKey.GetValue("Name").ToString();
                             if (tNicName.Contains("ZeroTier"))
                             {
                                 // Only "ZeroTier One" is replaced here, so names containing
                                 // "ZeroTier" alone stay unchanged.
                                 tNicName = tNicName.Replace("ZeroTier One", "Jellyfish");
-                                y.SetValue("Name", tNicName);
+                                connectionKey.SetValue("Name", tNicName);
                             }
-                            y.Close();
+                            connectionKey.Close();
                         }
                     }
                     rk.Close();
