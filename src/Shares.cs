@@ -75,7 +75,7 @@ namespace Jellyfish_Connect
                 LogWriter.Instance.LogWrite("Set share for " + share["name"] + " with mount status: " + share["isMounted"]);
             }
 
-            //forece webView Form to be top most
+            //force webView Form to be top most
             if (!string.IsNullOrEmpty(share["name"].ToString()))
             {
                 AppData.Instance.webViewForm.TopMost = true;
@@ -280,7 +280,7 @@ namespace Jellyfish_Connect
                     
                    if((rk.OpenSubKey(keyName).GetValue("RemotePath").ToString().Contains(share)))
                     {
-                        return keyName.ToCharArray()[0];
+                        return keyName[0];
                     }
                    
                 }
@@ -352,18 +352,18 @@ namespace Jellyfish_Connect
         {
             if (isDebug) LogWriter.Instance.LogWrite("Running Function: getSmbShares()\nFrom file: Shares.cs");
 
-            GetNetShares test = new GetNetShares();
+            GetNetShares netShares = new GetNetShares();
             String ip = !AppData.serverIpAddressOverride.Equals("0.0.0.0") ? AppData.serverIpAddressOverride : "jellyfish";
 
             // From the third call on (attempts 2 and 3), the host name is used even if an IP
             // override is set.
-            GetNetShares.SHARE_INFO_1[] rez = (attempts > 1) ? test.EnumNetShares(@"\\jellyfish\") : test.EnumNetShares(@"\\" + ip + @"\");
+            GetNetShares.SHARE_INFO_1[] shareInfos = (attempts > 1) ? netShares.EnumNetShares(@"\\jellyfish\") : netShares.EnumNetShares(@"\\" + ip + @"\");
 
             LogWriter.Instance.LogWrite("Attempting to get shares from ip: " + ip);
-            if (!rez[0].shi1_netname.Contains("ERROR") && rez.Length > 0)
+            if (!shareInfos[0].shi1_netname.Contains("ERROR") && shareInfos.Length > 0)
             {
                 var smbShares = new List<String>();
-                foreach (var share in rez)
+                foreach (var share in shareInfos)
                 {
                     // Do not count the IPC$ shares
                     if (!share.shi1_netname.Equals("IPC$"))
@@ -396,7 +396,7 @@ namespace Jellyfish_Connect
             }
             else
             {
-                LogWriter.Instance.LogWrite("Failed to get smb share list with " + rez[0].shi1_netname);
+                LogWriter.Instance.LogWrite("Failed to get smb share list with " + shareInfos[0].shi1_netname);
                 return null;
             }
         }
