@@ -252,16 +252,13 @@ namespace Jellyfish_Connect
                     {
                         LogWriter.Instance.LogWrite("DHCP successfully set");
 
-                        bool setFromAdvancedPage = false;
                         // An empty or default server address falls back to the adapter's network
                         // part below.
                         if (!String.IsNullOrEmpty(serverIpAddress) && !serverIpAddress.Equals(serverIpAddressDefault))
                         {
-                            string tmpSA = serverIpAddress;
-                            if (!tmpSA.Equals(serverIpAddressDefault) && IPAddress.TryParse(tmpSA, out tIP))
+                            if (IPAddress.TryParse(serverIpAddress, out tIP))
                             {
-                                dhcpAddress = tmpSA;
-                                setFromAdvancedPage = true;
+                                dhcpAddress = serverIpAddress;
                                 return true;
                             }
                             else
@@ -272,19 +269,16 @@ namespace Jellyfish_Connect
                         }
                         else
                         {
-                            if (!setFromAdvancedPage)
+                            string tmpNetworkPart = adapterDhcpIpAddress.Substring(0, adapterDhcpIpAddress.LastIndexOf("."));
+                            if (IPAddress.TryParse(tmpNetworkPart, out tIP))
                             {
-                                string tmpNetworkPart = adapterDhcpIpAddress.Substring(0, adapterDhcpIpAddress.LastIndexOf("."));
-                                if (IPAddress.TryParse(tmpNetworkPart, out tIP))
-                                {
-                                    dhcpAddress = tmpNetworkPart;
-                                    return true;
-                                }
-                                else
-                                {
-                                    LogWriter.Instance.LogWrite("ERROR: Set ip address failed via DHCP (advanced page), did not get valid ip address");
-                                    return false;
-                                }
+                                dhcpAddress = tmpNetworkPart;
+                                return true;
+                            }
+                            else
+                            {
+                                LogWriter.Instance.LogWrite("ERROR: Set ip address failed via DHCP (advanced page), did not get valid ip address");
+                                return false;
                             }
                         }
                     }
@@ -362,7 +356,7 @@ namespace Jellyfish_Connect
 
         //MARK: hosts file stuff
 
-        /* replace /etc/drivers/hosts with new hosts file containing stuff
+        /* replace drivers/etc/hosts with new hosts file containing stuff
          * Currently overwrites existing hosts files. */
         private bool replaceHostsFile()
         {
@@ -394,7 +388,7 @@ namespace Jellyfish_Connect
             return retVal;
         }
 
-        /* get host file contents from /etc/drivers/hosts */
+        /* get host file contents from drivers/etc/hosts */
         private string[] readHostFileContents()
         {
             if (isDebug)
