@@ -148,11 +148,11 @@ namespace Jellyfish_Connect
             // along.
             if (useDhcp)
             {
-                SyberioServerCommunication.Instance.dbxType = "dhcp";
+                SyberioServerCommunication.Instance.dbxType = SyberioServerCommunication.dhcpKey;
             }
             else
             {
-                SyberioServerCommunication.Instance.dbxType = "ipa";
+                SyberioServerCommunication.Instance.dbxType = SyberioServerCommunication.kIpaKey;
                 SyberioServerCommunication.Instance.clientIpAddress = clientIp;
             }
 
@@ -415,17 +415,17 @@ namespace Jellyfish_Connect
             // override exists, and an unknown type leaves the earlier mode unchanged.
             if (settings["networkInterfaceType"].ToString().Equals("direct"))
             {
-                lInstance.dbxType = "userId";
+                lInstance.dbxType = SyberioServerCommunication.kUserIdKey;
                 lInstance.userNumber = (int)settings["directPortNumber"];
             }
             else if (settings["networkInterfaceType"].ToString().Equals("ipAddress"))
             {
-                lInstance.dbxType = "ipa";
+                lInstance.dbxType = SyberioServerCommunication.kIpaKey;
                 lInstance.clientIpAddress = settings["clientIpAddress"].ToString();
             }
             else if (settings["networkInterfaceType"].ToString().Equals("dhcp") && !String.IsNullOrEmpty(AppData.serverIpAddressOverride))
             {
-                lInstance.dbxType = "dhcp";
+                lInstance.dbxType = SyberioServerCommunication.dhcpKey;
                 lInstance.serverIpAddress = AppData.serverIpAddressOverride;
 
             }
